@@ -892,7 +892,8 @@ namespace ClearCapture
             try
             {
                 Directory.CreateDirectory(folder);
-                Process.Start(new ProcessStartInfo(folder) { UseShellExecute = true });
+                // Explorer opens the folder; Mono cannot shell-open a folder by its path alone.
+                Process.Start(new ProcessStartInfo("explorer.exe", "\"" + folder + "\"") { UseShellExecute = true });
             }
             catch (Exception ex)
             {

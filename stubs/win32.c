@@ -82,15 +82,16 @@ static void handle_key(XKeyEvent *event)
     for (int i = 0; i < MAX_HOTKEYS; i++)
     {
         struct hotkey *key = &hotkeys[i];
-        if (!key->used || key->code != event->keycode || key->mask != (event->state & modifier_masks))
+        if (!key->used || key->code != event->keycode)
         {
             continue;
         }
+        /* The modifiers may be let go first, so a release counts whatever they are. */
         if (event->type == KeyRelease)
         {
             key->down = 0;
         }
-        else if (!key->down || !(key->win32_modifiers & MOD_NOREPEAT))
+        else if (key->mask == (event->state & modifier_masks) && (!key->down || !(key->win32_modifiers & MOD_NOREPEAT)))
         {
             key->down = 1;
             post_hotkey(key);

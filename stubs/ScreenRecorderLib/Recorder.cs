@@ -128,7 +128,7 @@ namespace ScreenRecorderLib
                 args += " -f pulse -i @DEFAULT_MONITOR@";
             }
             // yuv420p needs even sides, so an odd-sized window loses its last row or column.
-            args += " -vf crop=trunc(iw/2)*2:trunc(ih/2)*2,format=yuv420p -preset ultrafast";
+            args += " -vf crop=trunc(iw/2)*2:trunc(ih/2)*2,format=yuv420p -preset superfast";
             if (video.Encoder is H265VideoEncoder)
             {
                 args += string.Format(" -c:v libx265 -profile:v main -tag:v hvc1 -b:v {0} -maxrate {0} -minrate {0} -bufsize {0}", video.Bitrate);
