@@ -24,7 +24,7 @@ namespace ClearCapture
         private static readonly Color RecordingRed = Color.FromArgb(255, 118, 106);
         private static readonly Color WarningAmber = Color.FromArgb(250, 199, 92);
         private static readonly Color Secondary = Color.FromArgb(156, 169, 160);
-        private const int Hotkey = 9101;
+        private const int HotkeyId = 9101;
 
         /// <summary>
         /// Normal flow is Idle → (Countdown) → Starting → Recording → Saving → Idle. Failures and
@@ -315,7 +315,7 @@ namespace ClearCapture
                 // 0x78 (F9). Holding the keys therefore sends one toggle, not many. Registration
                 // fails if another program owns the combination; then the hint text stays
                 // unchanged.
-                hotkeyRegistered = RegisterHotKey(Handle, Hotkey, 0x0001 | 0x0002 | 0x4000, 0x78);
+                hotkeyRegistered = RegisterHotKey(Handle, HotkeyId, 0x0001 | 0x0002 | 0x4000, 0x78);
                 if (hotkeyRegistered)
                 {
                     notice.Text = "原生画质 · Ctrl + Alt + F9 开始 / 停止";
@@ -330,7 +330,7 @@ namespace ClearCapture
                 tray.Dispose();
                 if (hotkeyRegistered)
                 {
-                    UnregisterHotKey(Handle, Hotkey);
+                    UnregisterHotKey(Handle, HotkeyId);
                 }
                 SetThreadExecutionState(0x80000000);
             };
@@ -440,9 +440,9 @@ namespace ClearCapture
                 }
                 else
                 {
-                    int currentProcess = Process.GetCurrentProcess().Id;
+                    int currentProcessId = Process.GetCurrentProcess().Id;
                     // Windows of this process and untitled windows are left out of the list.
-                    foreach (var window in Recorder.GetWindows().Where(w => w.Pid != currentProcess && !string.IsNullOrWhiteSpace(w.Title)))
+                    foreach (var window in Recorder.GetWindows().Where(w => w.Pid != currentProcessId && !string.IsNullOrWhiteSpace(w.Title)))
                     {
                         source.Items.Add(new SourceItem(new WindowRecordingSource(window.Handle), window.Title));
                     }
@@ -948,7 +948,7 @@ namespace ClearCapture
         {
             // 0x0312 is WM_HOTKEY. The id check ignores hotkeys registered elsewhere on this
             // window.
-            if (message.Msg == 0x0312 && message.WParam.ToInt32() == Hotkey)
+            if (message.Msg == 0x0312 && message.WParam.ToInt32() == HotkeyId)
             {
                 // Not awaited, so the message loop is not held during the countdown.
                 // ToggleRecording catches its own exceptions.
