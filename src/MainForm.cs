@@ -214,31 +214,31 @@ namespace ClearCapture
             right.RowStyles.Add(new RowStyle(SizeType.Absolute, 270));
             right.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
             panels.Controls.Add(right, 1, 0);
-            Panel qcard = Card("02  画质与帧率");
-            right.Controls.Add(qcard, 0, 0);
+            Panel qualityCard = Card("02  画质与帧率");
+            right.Controls.Add(qualityCard, 0, 0);
             quality.Items.AddRange(new object[] { "超清 · H.264 高码率", "超清 · HEVC 高码率", "兼容 · H.264" });
             quality.SelectedIndex = 0;
             quality.Location = new Point(18, 55);
             quality.Size = new Size(275, 30);
             quality.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
-            Label qhelp = Label("保留原始像素，直接保存 MP4。\nHEVC 需要电脑支持对应编码器。", 9f, Secondary);
-            qhelp.Location = new Point(18, 102);
-            qhelp.Size = new Size(280, 54);
+            Label qualityHint = Label("保留原始像素，直接保存 MP4。\nHEVC 需要电脑支持对应编码器。", 9f, Secondary);
+            qualityHint.Location = new Point(18, 102);
+            qualityHint.Size = new Size(280, 54);
             fps.Items.AddRange(new object[] { "30 FPS", "60 FPS" });
             fps.SelectedIndex = 1;
             fps.Location = new Point(18, 171);
             fps.Size = new Size(135, 30);
             hardware.Location = new Point(173, 175);
             hardware.AutoSize = true;
-            Label perf = Label("不流畅时可改为 30 FPS 或关闭硬件加速。", 9f, Secondary);
-            perf.Location = new Point(18, 222);
-            perf.Size = new Size(290, 26);
-            qcard.Controls.AddRange(new Control[] { quality, qhelp, fps, hardware, perf });
-            qcard.Resize += (_, __) =>
+            Label performanceHint = Label("不流畅时可改为 30 FPS 或关闭硬件加速。", 9f, Secondary);
+            performanceHint.Location = new Point(18, 222);
+            performanceHint.Size = new Size(290, 26);
+            qualityCard.Controls.AddRange(new Control[] { quality, qualityHint, fps, hardware, performanceHint });
+            qualityCard.Resize += (_, __) =>
             {
-                quality.Width = qcard.ClientSize.Width - 36;
-                qhelp.Width = qcard.ClientSize.Width - 36;
-                perf.Width = qcard.ClientSize.Width - 36;
+                quality.Width = qualityCard.ClientSize.Width - 36;
+                qualityHint.Width = qualityCard.ClientSize.Width - 36;
+                performanceHint.Width = qualityCard.ClientSize.Width - 36;
             };
 
             Panel audio = Card("03  声音");
